@@ -268,7 +268,7 @@ internal sealed class UpdateApplier
     {
         using var stream = File.OpenRead(path);
         using var sha = SHA256.Create();
-        var hash = Convert.ToHexString(sha.ComputeHash(stream)).ToLowerInvariant();
+        var hash = BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
         return string.Equals(hash, expectedHex.Trim().ToLowerInvariant(), StringComparison.Ordinal);
     }
 
