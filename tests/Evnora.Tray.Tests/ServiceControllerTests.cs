@@ -21,6 +21,7 @@ public sealed class ServiceControllerTests : IDisposable
         if (_service.IsRunning())
             _service.Stop();
         Environment.SetEnvironmentVariable("EVNORA_DATA_DIR", null);
+        Directory.Delete(_dataDir, true);
     }
 
     private static bool Eventually(Func<bool> condition)
