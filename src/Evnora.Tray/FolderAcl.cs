@@ -15,8 +15,8 @@ internal static class FolderAcl
     /// </summary>
     public static bool IsTrustedUpdate(ServiceController service, string updatesDir, string marker, string installer)
     {
-        var exact = Path.Combine(ServiceController.DefaultDataDir, "updates");
-        if (string.Equals(Path.GetFullPath(updatesDir), Path.GetFullPath(exact), StringComparison.OrdinalIgnoreCase))
+        var defaultUpdatesDir = Path.Combine(ServiceController.DefaultDataDir, "updates");
+        if (string.Equals(Path.GetFullPath(updatesDir), Path.GetFullPath(defaultUpdatesDir), StringComparison.OrdinalIgnoreCase))
         {
             return true;
         }
@@ -34,7 +34,7 @@ internal static class FolderAcl
         }
     }
 
-    private static bool Check(FileSystemSecurity security, string serviceAccount)
+    private static bool Check(FileSystemSecurity security, string serviceAccountSid)
     {
         var ownerSid = security.GetOwner(typeof(SecurityIdentifier))?.Value ?? "";
         var rules = security.GetAccessRules(true, true, typeof(SecurityIdentifier))
@@ -43,7 +43,7 @@ internal static class FolderAcl
                                                       r.AccessControlType == AccessControlType.Allow,
                                                       (int)r.FileSystemRights));
 
-        return FolderTrust.IsTrusted(ownerSid, rules, serviceAccount);
+        return FolderTrust.IsTrusted(ownerSid, rules, serviceAccountSid);
     }
 }
 
